@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.IO;
 using Xunit;
 
 namespace Utilities.Tests
@@ -59,6 +60,29 @@ namespace Utilities.Tests
             var text = TestLog.Read(path);
             Assert.Contains("ERROR - InvalidOperationException" + Environment.NewLine + "outer", text);
             Assert.Contains("Inner Exception:" + Environment.NewLine + "ArgumentException" + Environment.NewLine + "inner", text);
+        }
+
+        [Fact]
+        public void Write_WithTheConsoleOn_AlsoWritesToTheFile()
+        {
+            var path = TestLog.NewPath();
+            var log = new LogManager("Warning", path);
+
+            log.WriteWarning("to the console and the file");
+
+            Assert.Contains("WARN  - to the console and the file", TestLog.Read(path));
+        }
+
+        [Fact]
+        public void Write_WhenDeferred_LoadsOnTheFirstWrite()
+        {
+            var path = TestLog.NewPath();
+            var log = new LogManager("Error", path, initializeOnFirstWrite: true);
+            Assert.False(File.Exists(path));
+
+            log.WriteError("first write");
+
+            Assert.Contains("ERROR - first write", TestLog.Read(path));
         }
     }
 }
