@@ -36,6 +36,20 @@ namespace Utilities.Tests
         }
 
         [Fact]
+        public void Write_TwoPathsEachGetOnlyTheirOwnLines()
+        {
+            var first = TestLog.Create("Info", out var firstPath);
+            var second = TestLog.Create("Info", out var secondPath);
+
+            first.WriteInfo("first line");
+            second.WriteInfo("second line");
+
+            Assert.DoesNotContain("second line", TestLog.Read(firstPath));
+            Assert.DoesNotContain("first line", TestLog.Read(secondPath));
+            Assert.Contains("first line", TestLog.Read(firstPath));
+        }
+
+        [Fact]
         public void WriteInfo_WritesAnObjectAsATable()
         {
             var log = TestLog.Create("Info", out var path);
