@@ -6,8 +6,9 @@ using Xunit;
 namespace Utilities.Tests
 {
     /// <summary>
-    /// Writes the CurrentVersion key afresh, leaving out null values, into the folder that MONO_REGISTRY_PATH names, which
-    /// must be set and be neither the machine's store nor stubs/registry.
+    /// Writes the CurrentVersion key afresh, leaving out null values, into the folder that
+    /// MONO_REGISTRY_PATH names, which must be set and be neither the machine's store nor
+    /// stubs/registry.
     /// </summary>
     internal static class TestRegistry
     {
