@@ -112,6 +112,8 @@ namespace Utilities
                         _logManager.WriteWarning(
                                                  $"Process {file} has run longer than its allotted time of {timeout}ms; stopping the process.");
                         proc.Kill();
+                        // Kill returns before the process has gone, and ExitCode throws until it has.
+                        proc.WaitForExit();
                         isProcessTimedOut = true;
                     }
                 }

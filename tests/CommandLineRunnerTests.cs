@@ -43,7 +43,12 @@ namespace Utilities.Tests
         public void Run_KillsAProcessPastItsTimeout()
         {
             // The process closes its output first, since Run reads both streams before it waits.
-            var exception = Assert.Throws<Exception>(() => _runner.Run(Shell, "-c \"exec >&- 2>&-; exec sleep 30\"", 200, true));
+            const string ClosedAndSleeping = "-c \"exec >&- 2>&-; exec sleep 30\"";
+
+            // 137 is 128 + SIGKILL, the exit code of a killed process under Mono.
+            Assert.Equal(137, _runner.Run(Shell, ClosedAndSleeping, 20));
+
+            var exception = Assert.Throws<Exception>(() => _runner.Run(Shell, ClosedAndSleeping, 200, true));
             Assert.Contains("has timed out after 0.2 seconds", exception.Message);
         }
 
