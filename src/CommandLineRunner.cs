@@ -44,10 +44,13 @@ namespace Utilities
                            };
 
                 proc.Start();
+                // stderr is read alongside stdout, so a child that fills one pipe can't block.
+                var standardErrRead = proc.StandardError.ReadToEndAsync();
                 var standardOut = proc.StandardOutput.ReadToEnd();
-                var standardErr = proc.StandardError.ReadToEnd();
+                var standardErr = standardErrRead.Result;
                 proc.WaitForExit();
                 var exitCode = proc.ExitCode;
+                proc.Dispose();
 
                 _logManager.WriteInfo($"{message} StandardOutput: {standardOut}");
                 _logManager.WriteInfo($"{message} StandardError: {standardErr}");
@@ -98,8 +101,10 @@ namespace Utilities
                 proc.StartInfo.Arguments = args;
 
                 proc.Start();
-                var standardOut = proc.StandardOutput.ReadToEnd();
-                standardErr = proc.StandardError.ReadToEnd();
+                // Both streams are read while the process runs, so neither a full pipe nor a
+                // process that never closes them keeps the timeout from applying.
+                var standardOutRead = proc.StandardOutput.ReadToEndAsync();
+                var standardErrRead = proc.StandardError.ReadToEndAsync();
 
                 // A timed-out process is killed. The run fails for this only when
                 // throwOnStandardError is set; otherwise the exit code is returned.
@@ -132,6 +137,9 @@ namespace Utilities
                 }
 
                 exitCode = proc.ExitCode;
+                var standardOut = standardOutRead.Result;
+                standardErr = standardErrRead.Result;
+                proc.Dispose();
 
                 _logManager.WriteDebug($"{message} StandardOutput: {standardOut}");
                 _logManager.WriteDebug($"{message} StandardError: {standardErr}");
@@ -172,8 +180,9 @@ namespace Utilities
 
             try
             {
-                // Returns as soon as the process starts; exit code and output are never observed.
-                // Only start failures are logged and rethrown.
+                // Returns as soon as the process starts; exit code and output are never observed,
+                // but the output is drained so a full pipe can't block the process. Only start
+                // failures are logged and rethrown.
                 var proc = new Process
                            {
                                StartInfo =
@@ -188,6 +197,8 @@ namespace Utilities
                            };
 
                 proc.Start();
+                proc.BeginOutputReadLine();
+                proc.BeginErrorReadLine();
             }
             catch (Exception e)
             {
@@ -239,15 +250,16 @@ namespace Utilities
                 process.BeginOutputReadLine();
             }
 
-            // Registered after Start so there is a process to kill. A token cancelled in between
-            // runs this callback at once.
-            cancellationToken.Register(() =>
-                                       {
-                                           if (!process.HasExited)
-                                           {
-                                               process.Kill();
-                                           }
-                                       });
+            // Registered after Start so there is a process to kill, and released when the task
+            // completes. A token cancelled in between runs this callback at once.
+            var registration = cancellationToken.Register(() =>
+                                                          {
+                                                              if (!process.HasExited)
+                                                              {
+                                                                  process.Kill();
+                                                              }
+                                                          });
+            taskCS.Task.ContinueWith(_ => registration.Dispose());
 
             return taskCS.Task;
         }

@@ -13,6 +13,16 @@ namespace Utilities.Tests
 
         private readonly CommandLineRunner _runner = new CommandLineRunner(TestLog.Create("Debug", out _));
 
+        // More than a pipe holds, written to stderr before stdout is closed.
+        private const string LongStderr = "-c \"printf '%070000d' 0 >&2; echo out\"";
+
+        private static T WithinTenSeconds<T>(Func<T> call)
+        {
+            var task = Task.Run(call);
+            Assert.True(task.Wait(10000), "The call did not return");
+            return task.Result;
+        }
+
         private class Lines : IProgress<string>
         {
             public readonly BlockingCollection<string> Reported = new BlockingCollection<string>();
@@ -28,6 +38,7 @@ namespace Utilities.Tests
         {
             Assert.Equal("out\n", _runner.RunDebug(Shell, "-c \"echo out\""));
             Assert.Equal("err\n", _runner.RunDebug(Shell, "-c \"echo out; echo err >&2\""));
+            Assert.Equal(70000, WithinTenSeconds(() => _runner.RunDebug(Shell, LongStderr)).Length);
         }
 
         [Fact]
@@ -37,18 +48,19 @@ namespace Utilities.Tests
 
             var exception = Assert.Throws<Exception>(() => _runner.Run(Shell, "-c \"echo err >&2\"", throwOnStandardError: true));
             Assert.Equal("err\n", exception.Message);
+
+            Assert.Equal(0, WithinTenSeconds(() => _runner.Run(Shell, LongStderr)));
         }
 
         [Fact]
         public void Run_KillsAProcessPastItsTimeout()
         {
-            // The process closes its output first, since Run reads both streams before it waits.
-            const string ClosedAndSleeping = "-c \"exec >&- 2>&-; exec sleep 30\"";
+            const string Sleeping = "-c \"exec sleep 30\"";
 
             // 137 is 128 + SIGKILL, the exit code of a killed process under Mono.
-            Assert.Equal(137, _runner.Run(Shell, ClosedAndSleeping, 20));
+            Assert.Equal(137, _runner.Run(Shell, Sleeping, 20));
 
-            var exception = Assert.Throws<Exception>(() => _runner.Run(Shell, ClosedAndSleeping, 200, true));
+            var exception = Assert.Throws<Exception>(() => _runner.Run(Shell, Sleeping, 200, true));
             Assert.Contains("has timed out after 0.2 seconds", exception.Message);
         }
 
@@ -58,7 +70,8 @@ namespace Utilities.Tests
             var path = TestLog.NewPath();
             Directory.CreateDirectory(Path.GetDirectoryName(path));
 
-            _runner.RunAsync(Shell, $"-c \"sleep 1; touch '{path}'\"");
+            // The file is touched only once more than a pipe holds has been written to stdout.
+            _runner.RunAsync(Shell, $"-c \"sleep 1; printf '%070000d' 0 && touch '{path}'\"");
 
             Assert.False(File.Exists(path));
             Assert.True(SpinWait.SpinUntil(() => File.Exists(path), 10000));
