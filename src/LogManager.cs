@@ -545,15 +545,13 @@ namespace Utilities
                     }
                 }
 
-                // Pad most left colum by the max text length
-                int padLeft = fieldNames.Max(x => x.Length) + 2;
+                // Pad most left colum by the max text length: a label is its name plus 4 chars,
+                // and the longest one keeps 2 spaces before its value
+                int padLeft = fieldNames.Max(x => x.Length) + 6;
 
                 // Write out all the rows
                 write(obj.GetType().Name);
-                // "Type" is always listed, so Max never sees an empty sequence. A label is its
-                // name plus 4 chars, so the longest one overruns padLeft by 2 and gets no padding:
-                // names of 4 and 8 chars give padLeft 10, "   Type:" padded to 10, "   Password:"
-                // left at 12.
+                // "Type" is always listed, so Max never sees an empty sequence.
                 for (var i = 0; i < fieldNames.Count; i++)
                 {
                     string limitedName = "   " + fieldNames[i] + ":";

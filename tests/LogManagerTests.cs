@@ -58,10 +58,10 @@ namespace Utilities.Tests
 
             var text = TestLog.Read(path);
             Assert.Contains("INFO  - Account" + Environment.NewLine, text);
-            Assert.Contains("-    Type:  Account", text);
-            Assert.Contains("-    Name:  ann", text);
-            Assert.Contains("-    Password:null", text);
-            Assert.Contains("-    Parent:[sub-objects are not logged]", text);
+            Assert.Contains("-    Type:      Account", text);
+            Assert.Contains("-    Name:      ann", text);
+            Assert.Contains("-    Password:  null", text);
+            Assert.Contains("-    Parent:    [sub-objects are not logged]", text);
         }
 
         [Fact]
