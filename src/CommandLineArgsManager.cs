@@ -52,10 +52,9 @@ namespace Utilities
                         currentPropertyInfo.SetValue(toObject, true);
                     }
 
-                    var arg1 = arg;
                     // The match ignores case after the leading slash is dropped: "/VERBOSE" finds
                     // Verbose.
-                    currentPropertyInfo = properties.FirstOrDefault(propertyInfo => propertyInfo.Name.ToLowerInvariant() == arg1.Remove(0, 1).ToLowerInvariant());
+                    currentPropertyInfo = properties.FirstOrDefault(propertyInfo => propertyInfo.Name.ToLowerInvariant() == arg.Remove(0, 1).ToLowerInvariant());
                     continue;
                 }
 
