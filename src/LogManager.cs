@@ -81,20 +81,15 @@ namespace Utilities
             // log4net layouts ignore property changes until ActivateOptions runs.
             patternLayout.ActivateOptions();
 
-            var fatal = new ColoredConsoleAppender.LevelColors();
-            { fatal.Level = Level.Fatal; fatal.ForeColor = ColoredConsoleAppender.Colors.Red; fatal.BackColor = ColoredConsoleAppender.Colors.White; }
+            var fatal = new ColoredConsoleAppender.LevelColors { Level = Level.Fatal, ForeColor = ColoredConsoleAppender.Colors.Red, BackColor = ColoredConsoleAppender.Colors.White };
 
-            var error = new ColoredConsoleAppender.LevelColors();
-            { error.Level = Level.Error; error.ForeColor = ColoredConsoleAppender.Colors.HighIntensity | ColoredConsoleAppender.Colors.Red; }
+            var error = new ColoredConsoleAppender.LevelColors { Level = Level.Error, ForeColor = ColoredConsoleAppender.Colors.HighIntensity | ColoredConsoleAppender.Colors.Red };
 
-            var warning = new ColoredConsoleAppender.LevelColors();
-            { warning.Level = Level.Warn; warning.ForeColor = ColoredConsoleAppender.Colors.Yellow; }
+            var warning = new ColoredConsoleAppender.LevelColors { Level = Level.Warn, ForeColor = ColoredConsoleAppender.Colors.Yellow };
 
-            var info = new ColoredConsoleAppender.LevelColors();
-            { info.Level = Level.Info; info.ForeColor = ColoredConsoleAppender.Colors.Cyan; }
+            var info = new ColoredConsoleAppender.LevelColors { Level = Level.Info, ForeColor = ColoredConsoleAppender.Colors.Cyan };
 
-            var debug = new ColoredConsoleAppender.LevelColors();
-            { debug.Level = Level.Debug; debug.ForeColor = ColoredConsoleAppender.Colors.Green; }
+            var debug = new ColoredConsoleAppender.LevelColors { Level = Level.Debug, ForeColor = ColoredConsoleAppender.Colors.Green };
 
             var coloredConsoleAppender = new ColoredConsoleAppender
             {
