@@ -17,10 +17,10 @@ namespace Utilities
             // A second load of the same name replaces the first one's appenders rather than
             // doubling every line.
             logger.RemoveAllAppenders();
-            logger.AddAppender(GetRollingFileLogger());
+            logger.AddAppender(GetRollingFileAppender());
             if (logToConsole)
             {
-                logger.AddAppender(GetColoredConsoleLogger());
+                logger.AddAppender(GetColoredConsoleAppender());
             }
 
             // The LogLevel mask already filters, so log4net lets every event through.

@@ -75,7 +75,7 @@ namespace Utilities
                 _log.Logger.Repository.Shutdown();
         }
 
-        IAppender GetColoredConsoleLogger()
+        IAppender GetColoredConsoleAppender()
         {
             var patternLayout = new PatternLayout { ConversionPattern = ConversionPattern };
             // log4net layouts ignore property changes until ActivateOptions runs.
@@ -109,7 +109,7 @@ namespace Utilities
             return coloredConsoleAppender;
         }
 
-        IAppender GetRollingFileLogger()
+        IAppender GetRollingFileAppender()
         {
             var patternLayout = new PatternLayout { ConversionPattern = ConversionPattern };
             patternLayout.ActivateOptions();
