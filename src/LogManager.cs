@@ -286,10 +286,9 @@ namespace Utilities
 
         public void SetLogLevel(string logLevelString, bool logChange)
         {
-            var logLevel = Utilities.Interfaces.LogLevel.Info;
             // Parsing is case sensitive and also accepts numeric or comma-joined names; those
             // parse but match no single case below and throw. A null string throws on Trim.
-            if (!Enum.TryParse(logLevelString.Trim(), out logLevel))
+            if (!Enum.TryParse(logLevelString.Trim(), out LogLevel logLevel))
             {
                 WriteError(string.Format(LogLevelCouldNotBeSet, logLevelString));
                 return;
@@ -406,26 +405,26 @@ namespace Utilities
 
             // Formatting only runs when args are given, so a message without args is written
             // literally, braces and all.
-            string temp = (args == null || args.Length == 0) ? message : string.Format(message, args);
+            string text = (args == null || args.Length == 0) ? message : string.Format(message, args);
             // Indent is Depth * Indent spaces, e.g. depth 2 gives 6 spaces.
-            temp = "".PadRight(Depth * Indent, ' ') + temp;
+            text = "".PadRight(Depth * Indent, ' ') + text;
 
             switch (logLevel)
             {
                 case LogLevel.Fatal:
-                    _log.Fatal(temp);
+                    _log.Fatal(text);
                     break;
                 case LogLevel.Error:
-                    _log.Error(temp);
+                    _log.Error(text);
                     break;
                 case LogLevel.Warning:
-                    _log.Warn(temp);
+                    _log.Warn(text);
                     break;
                 case LogLevel.Info:
-                    _log.Info(temp);
+                    _log.Info(text);
                     break;
                 case LogLevel.Debug:
-                    _log.Debug(temp);
+                    _log.Debug(text);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("logLevel");
@@ -481,7 +480,7 @@ namespace Utilities
 
             // Lines are split on "\r\n" and matched by their exact "   at " prefix; frames in any
             // other text form pass through unfiltered.
-            if ((exception.StackTrace != null) & includeStackTrace)
+            if ((exception.StackTrace != null) && includeStackTrace)
             {
                 // filter out Ninject and Castle calls
                 string[] stackTraceLines = exception.StackTrace.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Where(x => !x.StartsWith("   at Castle.")).
@@ -549,9 +548,8 @@ namespace Utilities
                 // "Type" is always listed, so Max never sees an empty sequence.
                 for (var i = 0; i < fieldNames.Count; i++)
                 {
-                    string limitedName = "   " + fieldNames[i] + ":";
-                    string limitedValue = fieldValues[i];
-                    write(limitedName.PadRight(padLeft, ' ') + limitedValue);
+                    string label = "   " + fieldNames[i] + ":";
+                    write(label.PadRight(padLeft, ' ') + fieldValues[i]);
                 }
             }
             catch
