@@ -185,7 +185,7 @@ namespace Utilities
                 var directory = System.IO.Path.GetDirectoryName(location);
                 _logManager.WriteDebug("   Location: " + location);
                 _logManager.WriteDebug("   Directory: " + directory);
-                _logManager.WriteDebug("   Files: " + "");
+                _logManager.WriteDebug("   Files: ");
 
                 if (directory == null)
                 {
