@@ -238,10 +238,7 @@ namespace Utilities
 
             // An already cancelled token throws here synchronously, before anything starts,
             // instead of returning a cancelled task.
-            if (cancellationToken.IsCancellationRequested)
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-            }
+            cancellationToken.ThrowIfCancellationRequested();
 
             process.Start();
 
