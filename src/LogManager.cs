@@ -540,12 +540,12 @@ namespace Utilities
                 }
 
                 // Pad most left colum by the max text length: a label is its name plus 4 chars,
-                // and the longest one keeps 2 spaces before its value
+                // and the longest one keeps 2 spaces before its value. "Type" is always listed, so
+                // Max never sees an empty sequence.
                 int padLeft = fieldNames.Max(x => x.Length) + 6;
 
                 // Write out all the rows
                 write(obj.GetType().Name);
-                // "Type" is always listed, so Max never sees an empty sequence.
                 for (var i = 0; i < fieldNames.Count; i++)
                 {
                     string label = "   " + fieldNames[i] + ":";
